@@ -347,8 +347,11 @@ namespace C1.Win.SuperTooltip
 
                     _icon = value;
                     // The icon is drawn from a 16×16 copy, whatever sizes the icon file contains.
+                    // Mono takes the nearest size without scaling it, so the bitmap is scaled too.
                     Icon smallIcon = new Icon(value, 16, 16);
-                    _image = smallIcon.ToBitmap();
+                    Bitmap bitmap = smallIcon.ToBitmap();
+                    _image = new Bitmap(bitmap, 16, 16);
+                    bitmap.Dispose();
                     smallIcon.Dispose();
 
                     // A user Image takes precedence, so the visible icons only change when none is
@@ -580,6 +583,7 @@ namespace C1.Win.SuperTooltip
 
         private void OnBindingsChanged(object sender, CollectionChangeEventArgs e)
         {
+            WireBindings(_errorBindingManager, true);
             this.OnErrorBinding_Changed(_errorBindingManager, e);
         }
 
@@ -636,7 +640,7 @@ namespace C1.Win.SuperTooltip
                             {
                                 oldErrorText = newErrorText;
                             }
-                            else
+                            else if (newErrorText.Length > 0)
                             {
                                 oldErrorText = oldErrorText + "\r\n" + newErrorText;
                             }
@@ -672,6 +676,18 @@ namespace C1.Win.SuperTooltip
                 return;
             }
             OnErrorBinding_Changed(sender, e);
+        }
+
+        /// <summary>
+        ///     Mono's CurrencyManager raises ItemChanged only when the list is reset, so a
+        ///     changed item is caught from the list itself.
+        /// </summary>
+        private void OnDataSourceListChanged(object sender, ListChangedEventArgs e)
+        {
+            if (e.ListChangedType == ListChangedType.ItemChanged)
+            {
+                OnErrorBinding_Changed(sender, e);
+            }
         }
 
         private void OnParentControl_BindingContextChanged(object sender, EventArgs e)
@@ -963,8 +979,10 @@ namespace C1.Win.SuperTooltip
                 if (metaManager != null)
                 {
                     metaManager.ItemChanged += new ItemChangedEventHandler(this.OnDataSourceItemChanged);
+                    metaManager.ListChanged += new ListChangedEventHandler(this.OnDataSourceListChanged);
                     metaManager.Bindings.CollectionChanged += new CollectionChangeEventHandler(this.OnBindingsChanged);
                 }
+                WireBindings(DataManager, true);
                 // Errors are read right away, so the current item's errors show without waiting
                 // for a currency change.
                 OnErrorBinding_Changed(_errorBindingManager, EventArgs.Empty);
@@ -981,7 +999,26 @@ namespace C1.Win.SuperTooltip
                 if (metaManager != null)
                 {
                     metaManager.ItemChanged -= new ItemChangedEventHandler(this.OnDataSourceItemChanged);
+                    metaManager.ListChanged -= new ListChangedEventHandler(this.OnDataSourceListChanged);
                     metaManager.Bindings.CollectionChanged -= new CollectionChangeEventHandler(this.OnBindingsChanged);
+                }
+                WireBindings(DataManager, false);
+            }
+        }
+
+        /// <summary>
+        /// Mono raises BindingComplete on each Binding but not on its BindingManagerBase, so the
+        /// bindings themselves are listened to as well. Each handler is removed before it is added,
+        /// so a binding never gets it twice.
+        /// </summary>
+        private void WireBindings(BindingManagerBase DataManager, bool wire)
+        {
+            foreach (Binding binding in DataManager.Bindings)
+            {
+                binding.BindingComplete -= new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
+                if (wire)
+                {
+                    binding.BindingComplete += new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
                 }
             }
         }
@@ -1248,10 +1285,9 @@ namespace C1.Win.SuperTooltip
                             if (blinkUI.BlinkOn)
                             {
                                 // In case of antiphase blinking
-                                // increase the currentBindingCount
-                                // to exclude the unwanted increment,
-                                // when the blinking is stopped
-                                currentBindingCount++;
+                                // start one tick later in the cycle (odd, so hidden
+                                // first), which keeps the number of blinks
+                                currentBindingCount--;
                             }
                         }
                         else
