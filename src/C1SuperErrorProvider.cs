@@ -596,6 +596,16 @@ namespace C1.Win.SuperTooltip
             }
         }
 
+        private void OnBinding_BindingComplete(object sender, BindingCompleteEventArgs e)
+        {
+            // Mono updates the controls after CurrentChanged, so only writes to the data source
+            // are taken here. Otherwise a control's update would clear the new item's errors.
+            if (e.BindingCompleteContext == BindingCompleteContext.DataSourceUpdate)
+            {
+                OnErrorBinding_BindingComplete(sender, e);
+            }
+        }
+
         private void OnErrorBinding_Changed(object sender, EventArgs e)
         {
             // Current is only read when the list has items, and only items that implement
@@ -1015,10 +1025,10 @@ namespace C1.Win.SuperTooltip
         {
             foreach (Binding binding in DataManager.Bindings)
             {
-                binding.BindingComplete -= new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
+                binding.BindingComplete -= new BindingCompleteEventHandler(this.OnBinding_BindingComplete);
                 if (wire)
                 {
-                    binding.BindingComplete += new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
+                    binding.BindingComplete += new BindingCompleteEventHandler(this.OnBinding_BindingComplete);
                 }
             }
         }

@@ -169,8 +169,8 @@ namespace C1.Win.SuperTooltip.Tests
         {
             DataTable table = People();
             TextBox city = AddBox(100);
-            Box.DataBindings.Add("Text", table, "Name");
-            city.DataBindings.Add("Text", table, "City");
+            Box.DataBindings.Add("Text", table, "Name", true);
+            city.DataBindings.Add("Text", table, "City", true);
             Provider.ContainerControl = Form;
             Provider.DataSource = table;
             Show();
