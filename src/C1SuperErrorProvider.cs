@@ -1295,8 +1295,8 @@ namespace C1.Win.SuperTooltip
                             if (blinkUI.BlinkOn)
                             {
                                 // In case of antiphase blinking
-                                // start one tick later in the cycle (odd, so hidden
-                                // first), which keeps the number of blinks
+                                // start one tick further on (odd, so hidden first),
+                                // which keeps BlinkCount blinks
                                 currentBindingCount--;
                             }
                         }
