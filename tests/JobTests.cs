@@ -69,7 +69,7 @@ namespace C1.Win.SuperTooltip.Tests
 
             Provider.SetError(Box, "Again");
             Box.Dispose();
-            Assert.Empty((System.Collections.ArrayList)Field(Provider, "_errorInfoList"));
+            Assert.Empty((ArrayList)Field(Provider, "_errorInfoList"));
             Assert.Empty(Form.Controls);
         }
 
