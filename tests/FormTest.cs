@@ -25,9 +25,7 @@ namespace C1.Win.SuperTooltip.Tests
             Form = new Form();
             Form.StartPosition = FormStartPosition.Manual;
             Form.Bounds = new Rectangle(0, 0, 400, 300);
-            Box = new TextBox();
-            Box.Bounds = new Rectangle(100, 50, 120, 20);
-            Form.Controls.Add(Box);
+            Box = AddBox(50);
             Provider = new C1SuperErrorProvider();
         }
 
@@ -81,12 +79,19 @@ namespace C1.Win.SuperTooltip.Tests
         }
 
         /// <summary>
+        /// Calls a non-public method of the provider, as the designer or the blink timer does.
+        /// </summary>
+        protected object Call(string method, params object[] arguments)
+        {
+            return typeof(C1SuperErrorProvider).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Provider, arguments);
+        }
+
+        /// <summary>
         /// One tick of the provider's blink timer.
         /// </summary>
         protected void Tick()
         {
-            typeof(C1SuperErrorProvider).GetMethod("OnBlinkTimerTick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(Provider, new object[] { null, EventArgs.Empty });
+            Call("OnBlinkTimerTick", null, EventArgs.Empty);
         }
 
         protected bool Blinking

@@ -5,7 +5,6 @@ using System.ComponentModel.Design;
 using System.Data;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -119,13 +118,13 @@ namespace C1.Win.SuperTooltip.Tests
             Provider.SetError(Box, "Bad");
             Control icon = Icon(Box);
             Assert.Throws<ArgumentNullException>(() => Provider.Icon = null);
-            Assert.False(Call<bool>("ShouldSerializeIcon"));
+            Assert.False((bool)Call("ShouldSerializeIcon"));
 
             Provider.Icon = SystemIcons.Warning;
             Assert.Equal(new Size(16, 16), icon.Size);
-            Assert.True(Call<bool>("ShouldSerializeIcon"));
-            Call<object>("ResetIcon");
-            Assert.False(Call<bool>("ShouldSerializeIcon"));
+            Assert.True((bool)Call("ShouldSerializeIcon"));
+            Call("ResetIcon");
+            Assert.False((bool)Call("ShouldSerializeIcon"));
 
             Provider.Image = new Bitmap(10, 10);
             Assert.Equal(new Size(10, 10), icon.Size);
@@ -300,11 +299,6 @@ namespace C1.Win.SuperTooltip.Tests
                 C1SuperErrorProvider designed = (C1SuperErrorProvider)host.CreateComponent(typeof(C1SuperErrorProvider));
                 Assert.Same(host.RootComponent, designed.ContainerControl);
             }
-        }
-
-        private T Call<T>(string method)
-        {
-            return (T)typeof(C1SuperErrorProvider).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Provider, null);
         }
     }
 }
