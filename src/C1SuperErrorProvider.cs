@@ -293,11 +293,12 @@ namespace C1.Win.SuperTooltip
             {
                 // The current DataMember is checked against the new source. If the BindingContext
                 // rejects it with ArgumentException, the member is reset to empty before binding.
+                // The manager is not kept here, so ChangeDataConnection still unwires the old one.
                 if (_parentControl != null && value != null && !string.IsNullOrEmpty(_dataMember))
                 {
                     try
                     {
-                        _errorBindingManager = _parentControl.BindingContext[value, _dataMember];
+                        _ = _parentControl.BindingContext[value, _dataMember];
                     }
                     catch (ArgumentException)
                     {
@@ -477,6 +478,11 @@ namespace C1.Win.SuperTooltip
             }
             set
             {
+                // With a BlinkRate of 0 no style can blink, so it is stored as NeverBlink.
+                if (_blinkRate == 0)
+                {
+                    value = ErrorBlinkStyle.NeverBlink;
+                }
                 ErrorBlinkStyle oldStyle = _blinkStyle;
                 if (oldStyle != value)
                 {
@@ -550,7 +556,10 @@ namespace C1.Win.SuperTooltip
 
         public void UpdateBinding()
         {
-            OnErrorBinding_Changed(_errorBindingManager, EventArgs.Empty);
+            if (_errorBindingManager != null)
+            {
+                OnErrorBinding_Changed(_errorBindingManager, EventArgs.Empty);
+            }
         }
 
         public void Clear()

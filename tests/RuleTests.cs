@@ -48,6 +48,10 @@ namespace C1.Win.SuperTooltip.Tests
             Provider.SetError(Box, "Worse");
             Assert.False(Blinking);
             Assert.True(Drawn(Icon(Box)));
+
+            Provider.BlinkStyle = ErrorBlinkStyle.AlwaysBlink;
+            Assert.Equal(ErrorBlinkStyle.NeverBlink, Provider.BlinkStyle);
+            Assert.False(Blinking);
         }
 
         [Fact]
