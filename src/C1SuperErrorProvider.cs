@@ -629,7 +629,7 @@ namespace C1.Win.SuperTooltip
                         // All counters are zeroed before the errors are set again. SetError then
                         // restarts blinking only for controls whose text actually changed (or for
                         // all of them under AlwaysBlink).
-                        errorInfo.CurrentBindingCount = 0;
+                        errorInfo.BlinkTicksLeft = 0;
                     }
 
                     BindingsCollection bindings = _errorBindingManager.Bindings;
@@ -733,7 +733,7 @@ namespace C1.Win.SuperTooltip
                     bool blinking = false;
                     for (int i = 0; i < errorsCount; i++)
                     {
-                        if (((ErrorInfo)errors[i]).CurrentBindingCount > 0)
+                        if (((ErrorInfo)errors[i]).BlinkTicksLeft > 0)
                         {
                             blinking = true;
                             break;
@@ -1083,7 +1083,7 @@ namespace C1.Win.SuperTooltip
             private Control boundControl;
             private int iconPadding = 0;
             private ErrorIconAlignment iconAlignment = ErrorIconAlignment.MiddleRight;
-            private int currentBindingCount;
+            private int blinkTicksLeft;
             private int hashCode;
             private string errorString = string.Empty;
             private bool tooltipShown;
@@ -1174,10 +1174,10 @@ namespace C1.Win.SuperTooltip
                 }
             }
 
-            public int CurrentBindingCount
+            public int BlinkTicksLeft
             {
-                get { return currentBindingCount; }
-                set { currentBindingCount = value; }
+                get { return blinkTicksLeft; }
+                set { blinkTicksLeft = value; }
             }
 
             public bool TooltipShown
@@ -1300,18 +1300,18 @@ namespace C1.Win.SuperTooltip
                             // one shown. With BlinkCount = 5 it starts at 10. The icon is hidden
                             // on the odd values 9, 7, 5, 3 and 1, which gives five blinks, and it
                             // ends visible at 0.
-                            currentBindingCount = owner.BlinkCount * 2;
+                            blinkTicksLeft = owner.BlinkCount * 2;
                             if (blinkUI.BlinkOn)
                             {
                                 // In case of antiphase blinking
                                 // start one tick further on (odd, so hidden first),
                                 // which keeps BlinkCount blinks
-                                currentBindingCount--;
+                                blinkTicksLeft--;
                             }
                         }
                         else
                         {
-                            currentBindingCount = 0;
+                            blinkTicksLeft = 0;
                         }
 
                         if (owner.BlinkStyle != ErrorBlinkStyle.NeverBlink)
@@ -1326,7 +1326,7 @@ namespace C1.Win.SuperTooltip
             {
                 if (blinkUI != null)
                 {
-                    currentBindingCount = 0;
+                    blinkTicksLeft = 0;
                     // The tooltip is detached before the icon control is disposed. The parent is
                     // then invalidated so that the area under the transparent icon is repainted.
                     if (owner.ToolTip != null)
@@ -1450,17 +1450,17 @@ namespace C1.Win.SuperTooltip
                         {
                             // It means - the tooltip has been shown,
                             // the user has seen the error - no more blinking needed.
-                            errorInfo.CurrentBindingCount = 0;
+                            errorInfo.BlinkTicksLeft = 0;
                         }
                         else
                         {
                             // The icon shows on even counter values and hides on odd ones. Only
                             // timer ticks (anim == true) count down, so repaints caused by moves
                             // or resizes leave the phase unchanged.
-                            visible = (errorInfo.CurrentBindingCount & 1) == 0;
-                            if (anim && errorInfo.CurrentBindingCount > 0)
+                            visible = (errorInfo.BlinkTicksLeft & 1) == 0;
+                            if (anim && errorInfo.BlinkTicksLeft > 0)
                             {
-                                errorInfo.CurrentBindingCount--;
+                                errorInfo.BlinkTicksLeft--;
                             }
                         }
                     }
