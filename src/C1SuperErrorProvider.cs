@@ -48,7 +48,7 @@ namespace C1.Win.SuperTooltip
         private bool _inSetDataConnection;
         private bool _blinkingOn;
         private bool _antiphased = true;
-        private bool _iconFlipFlop;
+        private bool _antiphaseFlipFlop;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public C1SuperErrorProvider()
@@ -821,7 +821,7 @@ namespace C1.Win.SuperTooltip
 
         internal bool InvertAntiphase()
         {
-            return _iconFlipFlop = !_iconFlipFlop;
+            return _antiphaseFlipFlop = !_antiphaseFlipFlop;
         }
 
         private ErrorInfo FindControl(Control control)
