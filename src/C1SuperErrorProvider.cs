@@ -725,15 +725,14 @@ namespace C1.Win.SuperTooltip
                 if (this.BlinkStyle != ErrorBlinkStyle.AlwaysBlink)
                 {
 
-                    ArrayList errors = _errorInfoList;
                     // Outside AlwaysBlink, the timer runs only while some entry still has ticks
                     // left. The ShowBlink call below still runs once after the stop, so every icon
                     // is drawn in its final, visible state (count 0).
-                    int errorsCount = errors.Count;
+                    int errorsCount = _errorInfoList.Count;
                     bool blinking = false;
                     for (int i = 0; i < errorsCount; i++)
                     {
-                        if (((ErrorInfo)errors[i]).BlinkTicksLeft > 0)
+                        if (((ErrorInfo)_errorInfoList[i]).BlinkTicksLeft > 0)
                         {
                             blinking = true;
                             break;
@@ -868,8 +867,7 @@ namespace C1.Win.SuperTooltip
         /// </summary>
         private ErrorInfo FindControl(Control control, int hashcode, out int insertionPoint)
         {
-            ArrayList controls = _errorInfoList;
-            int errorsCount = controls.Count;
+            int errorsCount = _errorInfoList.Count;
 
             // Use binary search to locate the error entry.
             ErrorInfo rec = null;
@@ -878,7 +876,7 @@ namespace C1.Win.SuperTooltip
             {
                 int i = ((lo + hi) >> 1);
                 // Compare
-                rec = (ErrorInfo)controls[i];
+                rec = (ErrorInfo)_errorInfoList[i];
                 if (hashcode < rec.HashCode)
                 {
                     hi = i - 1;
@@ -908,11 +906,11 @@ namespace C1.Win.SuperTooltip
                     --lo;
                     if (lo < 0)
                         break;
-                    rec = (ErrorInfo)controls[lo];
+                    rec = (ErrorInfo)_errorInfoList[lo];
                 } while (rec.HashCode == hashcode);
                 for (; hi < errorsCount; hi++)
                 {
-                    rec = (ErrorInfo)controls[hi];
+                    rec = (ErrorInfo)_errorInfoList[hi];
                     if (rec.HashCode != hashcode)
                     {
                         break;
@@ -1068,11 +1066,10 @@ namespace C1.Win.SuperTooltip
 
         internal void ShowBlink(bool anim)
         {
-            ArrayList errors = _errorInfoList;
-            int errorsCount = errors.Count;
+            int errorsCount = _errorInfoList.Count;
             for (int i = 0; i < errorsCount; ++i)
             {
-                ((ErrorInfo)errors[i]).ShowBlink(anim);
+                ((ErrorInfo)_errorInfoList[i]).ShowBlink(anim);
             }
         }
 
@@ -1194,26 +1191,24 @@ namespace C1.Win.SuperTooltip
 
             private void EnsureHandlers()
             {
-                Control local = boundControl;
-                local.HandleCreated += new EventHandler(OnBoundControlHandleCreated);
-                local.HandleDestroyed += new EventHandler(OnBoundControlHandleDestroyed);
-                local.LocationChanged += new EventHandler(OnBoundControlChanged);
-                local.SizeChanged += new EventHandler(OnBoundControlChanged);
-                local.VisibleChanged += new EventHandler(OnBoundControlVisibleChanged);
-                local.ParentChanged += new EventHandler(OnBoundControlParentChanged);
-                local.Disposed += new EventHandler(OnBoundControlDisposed);
+                boundControl.HandleCreated += new EventHandler(OnBoundControlHandleCreated);
+                boundControl.HandleDestroyed += new EventHandler(OnBoundControlHandleDestroyed);
+                boundControl.LocationChanged += new EventHandler(OnBoundControlChanged);
+                boundControl.SizeChanged += new EventHandler(OnBoundControlChanged);
+                boundControl.VisibleChanged += new EventHandler(OnBoundControlVisibleChanged);
+                boundControl.ParentChanged += new EventHandler(OnBoundControlParentChanged);
+                boundControl.Disposed += new EventHandler(OnBoundControlDisposed);
             }
 
             private void RemoveHandlers()
             {
-                Control local = boundControl;
-                local.HandleCreated -= new EventHandler(OnBoundControlHandleCreated);
-                local.HandleDestroyed -= new EventHandler(OnBoundControlHandleDestroyed);
-                local.LocationChanged -= new EventHandler(OnBoundControlChanged);
-                local.SizeChanged -= new EventHandler(OnBoundControlChanged);
-                local.VisibleChanged -= new EventHandler(OnBoundControlVisibleChanged);
-                local.ParentChanged -= new EventHandler(OnBoundControlParentChanged);
-                local.Disposed -= new EventHandler(OnBoundControlDisposed);
+                boundControl.HandleCreated -= new EventHandler(OnBoundControlHandleCreated);
+                boundControl.HandleDestroyed -= new EventHandler(OnBoundControlHandleDestroyed);
+                boundControl.LocationChanged -= new EventHandler(OnBoundControlChanged);
+                boundControl.SizeChanged -= new EventHandler(OnBoundControlChanged);
+                boundControl.VisibleChanged -= new EventHandler(OnBoundControlVisibleChanged);
+                boundControl.ParentChanged -= new EventHandler(OnBoundControlParentChanged);
+                boundControl.Disposed -= new EventHandler(OnBoundControlDisposed);
 
                 errorString = string.Empty;
             }
@@ -1260,7 +1255,6 @@ namespace C1.Win.SuperTooltip
             {
                 if (errorString.Length > 0)
                 {
-                    Control boundControl = this.boundControl;
                     // The icon is created only if the control has a handle (or is recreating it),
                     // is visible, and has a parent that is not being disposed. Otherwise the
                     // HandleCreated, VisibleChanged or ParentChanged handlers try again later.
@@ -1470,11 +1464,10 @@ namespace C1.Win.SuperTooltip
 
             protected override void OnPaint(PaintEventArgs pe)
             {
-                var blinkImg = pe.Graphics;
                 // In the hidden phase nothing is drawn.
                 if (visible)
                 {
-                    blinkImg.DrawImage(owner.GetCurrentImage(this.hotState), ClientRectangle);
+                    pe.Graphics.DrawImage(owner.GetCurrentImage(this.hotState), ClientRectangle);
                 }
             }
 
