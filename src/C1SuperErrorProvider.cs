@@ -125,10 +125,10 @@ namespace C1.Win.SuperTooltip
         {
             // If the data source is still initializing, binding waits for its Initialized event.
             // Otherwise it runs now.
-            ISupportInitializeNotification iSupportInitializeNotification = _dataSource as ISupportInitializeNotification;
-            if (iSupportInitializeNotification != null && !iSupportInitializeNotification.IsInitialized)
+            ISupportInitializeNotification initNotification = _dataSource as ISupportInitializeNotification;
+            if (initNotification != null && !initNotification.IsInitialized)
             {
-                iSupportInitializeNotification.Initialized += new EventHandler(OnDataSourceInitialized);
+                initNotification.Initialized += new EventHandler(OnDataSourceInitialized);
                 return;
             }
             OnDataSourceInitialized();
@@ -647,7 +647,7 @@ namespace C1.Win.SuperTooltip
                             // no errors gets an empty string and its icon is removed.
                             string newErrorText = iei[binding.BindingMemberInfo.BindingField];
                             if (newErrorText == null)
-                    {
+                            {
                                 newErrorText = string.Empty;
                             }
                             string oldErrorText = string.Empty;
@@ -986,40 +986,40 @@ namespace C1.Win.SuperTooltip
             }
         }
 
-        private void WireDataSource(BindingManagerBase DataManager)
+        private void WireDataSource(BindingManagerBase dataManager)
         {
-            if (DataManager != null)
+            if (dataManager != null)
             {
-                DataManager.CurrentChanged += new EventHandler(this.OnErrorBinding_Changed);
-                DataManager.BindingComplete += new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
-                CurrencyManager metaManager = DataManager as CurrencyManager;
-                if (metaManager != null)
+                dataManager.CurrentChanged += new EventHandler(this.OnErrorBinding_Changed);
+                dataManager.BindingComplete += new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
+                CurrencyManager currencyManager = dataManager as CurrencyManager;
+                if (currencyManager != null)
                 {
-                    metaManager.ItemChanged += new ItemChangedEventHandler(this.OnDataSourceItemChanged);
-                    metaManager.ListChanged += new ListChangedEventHandler(this.OnDataSourceListChanged);
-                    metaManager.Bindings.CollectionChanged += new CollectionChangeEventHandler(this.OnBindingsChanged);
+                    currencyManager.ItemChanged += new ItemChangedEventHandler(this.OnDataSourceItemChanged);
+                    currencyManager.ListChanged += new ListChangedEventHandler(this.OnDataSourceListChanged);
+                    currencyManager.Bindings.CollectionChanged += new CollectionChangeEventHandler(this.OnBindingsChanged);
                 }
-                WireBindings(DataManager, true);
+                WireBindings(dataManager, true);
                 // Errors are read right away, so the current item's errors show without waiting
                 // for a currency change.
                 OnErrorBinding_Changed(_errorBindingManager, EventArgs.Empty);
             }
         }
         
-        private void UnwireDataSource(BindingManagerBase DataManager)
+        private void UnwireDataSource(BindingManagerBase dataManager)
         {
-            if (DataManager != null)
+            if (dataManager != null)
             {
-                DataManager.CurrentChanged -= new EventHandler(this.OnErrorBinding_Changed);
-                DataManager.BindingComplete -= new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
-                CurrencyManager metaManager = DataManager as CurrencyManager;
-                if (metaManager != null)
+                dataManager.CurrentChanged -= new EventHandler(this.OnErrorBinding_Changed);
+                dataManager.BindingComplete -= new BindingCompleteEventHandler(this.OnErrorBinding_BindingComplete);
+                CurrencyManager currencyManager = dataManager as CurrencyManager;
+                if (currencyManager != null)
                 {
-                    metaManager.ItemChanged -= new ItemChangedEventHandler(this.OnDataSourceItemChanged);
-                    metaManager.ListChanged -= new ListChangedEventHandler(this.OnDataSourceListChanged);
-                    metaManager.Bindings.CollectionChanged -= new CollectionChangeEventHandler(this.OnBindingsChanged);
+                    currencyManager.ItemChanged -= new ItemChangedEventHandler(this.OnDataSourceItemChanged);
+                    currencyManager.ListChanged -= new ListChangedEventHandler(this.OnDataSourceListChanged);
+                    currencyManager.Bindings.CollectionChanged -= new CollectionChangeEventHandler(this.OnBindingsChanged);
                 }
-                WireBindings(DataManager, false);
+                WireBindings(dataManager, false);
             }
         }
 
@@ -1028,9 +1028,9 @@ namespace C1.Win.SuperTooltip
         /// bindings themselves are listened to as well. Each handler is removed before it is added,
         /// so a binding never gets it twice.
         /// </summary>
-        private void WireBindings(BindingManagerBase DataManager, bool wire)
+        private void WireBindings(BindingManagerBase dataManager, bool wire)
         {
-            foreach (Binding binding in DataManager.Bindings)
+            foreach (Binding binding in dataManager.Bindings)
             {
                 binding.BindingComplete -= new BindingCompleteEventHandler(this.OnBinding_BindingComplete);
                 if (wire)
@@ -1396,10 +1396,10 @@ namespace C1.Win.SuperTooltip
             private bool blinkOn;
             private bool visible = true;
 
-            public BlinkUI(C1SuperErrorProvider o, ErrorInfo ei)
+            public BlinkUI(C1SuperErrorProvider owner, ErrorInfo errorInfo)
             {
-                this.owner = o;
-                errorInfo = ei;
+                this.owner = owner;
+                this.errorInfo = errorInfo;
                 // The icon never takes focus. It paints itself on a transparent background, so in
                 // its hidden phase the parent shows through.
                 SetStyle(ControlStyles.Selectable, false);
