@@ -581,11 +581,11 @@ namespace C1.Win.SuperTooltip
 
         private void OnDataSourceInitialized(object sender, EventArgs e)
         {
-            ISupportInitializeNotification isd = DataSource as ISupportInitializeNotification;
-            if (isd != null)
+            ISupportInitializeNotification initNotification = DataSource as ISupportInitializeNotification;
+            if (initNotification != null)
             {
                 // Unsubscribe so that the deferred binding runs only once.
-                isd.Initialized -= new EventHandler(OnDataSourceInitialized);
+                initNotification.Initialized -= new EventHandler(OnDataSourceInitialized);
             }
             this.OnDataSourceInitialized();
         }
@@ -766,10 +766,10 @@ namespace C1.Win.SuperTooltip
 
         #endregion
 
-        /// <devdoc>
-        ///     Retreive an unmodifyable icon that error provider paints as it's
+        /// <summary>
+        ///     Retrieves the unmodifiable icon that the error provider paints as its
         ///     "!" icon.
-        /// </devdoc>
+        /// </summary>
         private static Icon StockIcon
         {
             get
@@ -827,8 +827,8 @@ namespace C1.Win.SuperTooltip
         {
             if (control != null)
             {
-                int res = 0;
-                return FindControl(control, control.GetHashCode(), out res);
+                int insertionPoint = 0;
+                return FindControl(control, control.GetHashCode(), out insertionPoint);
             }
             return null;
         }
